@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.ServiceProcess;
+using Velnera.Utils;
+
+namespace RepairTool
+{
+    static class Program
+    {
+        /// <summary>
+        /// 应用程序的主入口点。
+        /// </summary>
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            // With no arguments the tool repairs interactively, then waits for a key so the
+            // console stays open.
+            if (args == null || args.Length == 0)
+            {
+                Console.WriteLine("......");
+                InstallUtils.Install();
+                Console.WriteLine("修复完成，请重新打开泰识图！");
+                Console.ReadKey(true);
+            }
+            else if (args.Length == 1 && args[0].Trim().Trim('-').ToUpper() == "XP")
+            {
+                // Every running DwgTstTool is killed first, so its exe and the UI library can be
+                // replaced by Install while no process holds them.
+                Process[] items = Process.GetProcessesByName("DwgTstTool");
+                foreach (Process item in items)
+                {
+                    item.Kill();
+                }
+                InstallUtils.Install();
+                Process pro = Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "DwgTstTool.exe")));
+                
+            }
+            else if (string.IsNullOrEmpty(args[0]) || args[0].Trim().Trim('-').ToUpper() != "U")
+            {
+                InstallUtils.Install();
+            }
+        }
+    }
+}
