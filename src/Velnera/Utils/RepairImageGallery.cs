@@ -129,9 +129,8 @@ namespace Velnera.Utils
 
             if(File.Exists(destFileName))
             {
-                // The old exe is kept under a timestamped name; "hh" is the 12-hour clock, so two
-                // runs twelve hours apart can produce the same name and make the move throw.
-                File.Move(destFileName, destFileName + DateTime.Now.ToString("yyyyMMddhhmmss"));
+                // The old exe is kept under a name stamped with the date and the 24-hour time.
+                File.Move(destFileName, destFileName + DateTime.Now.ToString("yyyyMMddHHmmss"));
             }
 
             // After the move DwgTstTool64.exe no longer exists, so later runs return early.
