@@ -40,6 +40,10 @@ namespace RepairTool
             {
                 InstallUtils.Install();
             }
+            else
+            {
+                InstallUtils.UnInstall();
+            }
         }
     }
 }

@@ -21,5 +21,20 @@ namespace Velnera.Utils
 
             return isSucc;
         }
+
+        public static bool UnInstall()
+        {
+            bool isSucc = false;
+
+            using (RepairFactory repFact = new RepairFactory())
+            {
+                using (RepairInstall rep = repFact.CreateRepair())
+                {
+                    isSucc = rep.UnInstall();
+                }
+            }
+
+            return isSucc;
+        }
     }
 }
