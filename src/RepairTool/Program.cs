@@ -14,6 +14,9 @@ namespace RepairTool
         [STAThread]
         public static void Main(string[] args)
         {
+            // log4net reads its appender from RepairTool.exe.config, so failed steps are logged.
+            log4net.Config.XmlConfigurator.Configure();
+
             // With no arguments the tool repairs interactively, then waits for a key so the
             // console stays open.
             if (args == null || args.Length == 0)
