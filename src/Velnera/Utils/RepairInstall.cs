@@ -180,6 +180,7 @@ namespace Velnera.Utils
                     {
                         // The key was opened with ExecuteKey rights, so it is reopened with
                         // WriteKey before the value is written.
+                        root.Close();
                         root = Registry.ClassesRoot.OpenSubKey(subKey, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.WriteKey);
                         root.SetValue("Extension", ".dwg");
                     }
@@ -262,6 +263,8 @@ namespace Velnera.Utils
                     tmpInstall.SetValue("INSTALLPATH", installPath);
                 }
 
+                tmpInstall.Close();
+                tmpBellano.Close();
                 tmpSoft.Close();
                 tmpSoft.Dispose();
             }
@@ -307,6 +310,7 @@ namespace Velnera.Utils
                 if (tmpBellano != null)
                 {
                     tmpBellano.DeleteSubKeyTree(keyName, false);
+                    tmpBellano.Close();
                 }
 
                 tmpSoft.Close();
