@@ -28,12 +28,13 @@ namespace RepairTool
             }
             else if (args.Length == 1 && args[0].Trim().Trim('-').ToUpper() == "XP")
             {
-                // Every running DwgTstTool is killed first, so its exe and the UI library can be
-                // replaced by Install while no process holds them.
+                // Every running DwgTstTool is killed and waited for first, so its exe and the UI
+                // library can be replaced by Install while no process holds them.
                 Process[] items = Process.GetProcessesByName("DwgTstTool");
                 foreach (Process item in items)
                 {
                     item.Kill();
+                    item.WaitForExit();
                 }
                 InstallUtils.Install();
                 Process pro = Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "DwgTstTool.exe")));
