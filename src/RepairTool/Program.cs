@@ -17,13 +17,13 @@ namespace RepairTool
             // log4net reads its appender from RepairTool.exe.config, so failed steps are logged.
             log4net.Config.XmlConfigurator.Configure();
 
-            // With no arguments the tool repairs interactively, then waits for a key so the
-            // console stays open.
+            // With no arguments the tool repairs interactively, prints whether it succeeded, then
+            // waits for a key so the console stays open.
             if (args == null || args.Length == 0)
             {
                 Console.WriteLine("......");
-                InstallUtils.Install();
-                Console.WriteLine("修复完成，请重新打开泰识图！");
+                bool isSucc = InstallUtils.Install();
+                Console.WriteLine(isSucc ? "修复完成，请重新打开泰识图！" : "修复失败，请查看 RepairTool.log！");
                 Console.ReadKey(true);
             }
             else if (args.Length == 1 && args[0].Trim().Trim('-').ToUpper() == "XP")
