@@ -37,8 +37,7 @@ namespace RepairTool
                     item.WaitForExit();
                 }
                 InstallUtils.Install();
-                Process pro = Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "DwgTstTool.exe")));
-                
+                Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "DwgTstTool.exe")));
             }
             else if (string.IsNullOrEmpty(args[0]) || args[0].Trim().Trim('-').ToUpper() != "U")
             {
