@@ -178,9 +178,9 @@ namespace RepairTool.Tests
         }
 
         [Fact]
-        public void EnableFips4GetMd5_CreatesNoKeyWhereThereIsNone()
+        public void DisableFips4GetMd5_CreatesNoKeyWhereThereIsNone()
         {
-            RepairImageGallery.EnableFips4GetMd5();
+            RepairImageGallery.DisableFips4GetMd5();
 
             Assert.Null(GetValue(Registry.LocalMachine, FipsKey, "Enabled"));
         }

@@ -36,7 +36,7 @@ namespace Velnera.Utils
                 AddReg4Dwg();
                 ChangeTo64BitExe();
                 //改变系统fips开启时，获取md5异常的问题
-                EnableFips4GetMd5();
+                DisableFips4GetMd5();
                 WriteInstallPath("Tst", "泰识图");
                 isSucc = true;
             }
@@ -71,12 +71,12 @@ namespace Velnera.Utils
 
         #endregion
 
-        #region public static void EnableFips4GetMd5()
+        #region public static void DisableFips4GetMd5()
 
         /// <summary>
         /// 
         /// </summary>
-        public static void EnableFips4GetMd5()
+        public static void DisableFips4GetMd5()
         {
             try
             {
