@@ -27,7 +27,7 @@ namespace Velnera.Utils
 
         #endregion
 
-        #region public void CreateRepair()
+        #region public RepairInstall CreateRepair()
 
         /// <summary>
         /// 
