@@ -38,7 +38,7 @@ namespace RepairTool.Tests
 
         #endregion
 
-        #region Jobs
+        #region Modes
 
         [Fact]
         public void NoArgument_PrintsRepairsAndWaitsForKey()
